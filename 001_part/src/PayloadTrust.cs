@@ -6,7 +6,7 @@ internal static class PayloadTrust
     /// Lowercase hex, 64 characters, so each hash is 32 bytes.
     /// </summary>
     internal const string ExpectedManifestHash =
-        "7cee4c8df5d97b32a704eb667a6238a8dc710adf9e6d0fc2870faf3f2534e61f";
+        "a4ba014a05c3a21a0d8a3b7219b92497ef61e4040754e2c07d7dcbd6055dc84e";
     internal const string ExpectedPayloadHash =
-        "cfe130e6a8be5d54c7ec800204c6d5d564a11c9de95b335f37b7b449ca5df67b";
+        "7a27fe98acb5a63eb3dcdefa22e559cee8bcca271c492184d80bf690cc4f9d22";
 }

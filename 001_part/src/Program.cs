@@ -344,11 +344,11 @@ static class Program
         }
         catch { if (stream != null) stream.Dispose(); throw; }
     }
-    static Stream VerifiedPayload() { return VerifiedResource("payload.zip", "cfe130e6a8be5d54c7ec800204c6d5d564a11c9de95b335f37b7b449ca5df67b"); }
+    static Stream VerifiedPayload() { return VerifiedResource("payload.zip", PayloadTrust.ExpectedPayloadHash); }
     static Dictionary<string, string> Manifest()
     {
         var files = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        using (Stream stream = VerifiedResource("payload-manifest.txt", "7cee4c8df5d97b32a704eb667a6238a8dc710adf9e6d0fc2870faf3f2534e61f"))
+        using (Stream stream = VerifiedResource("payload-manifest.txt", PayloadTrust.ExpectedManifestHash))
         using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(new CspParameters(24)))
         using (StreamReader reader = new StreamReader(stream, Encoding.ASCII))
         {
@@ -357,13 +357,13 @@ static class Program
             rsa.PersistKeyInCsp = false;
             rsa.ImportParameters(new RSAParameters
             {
-                Modulus = Convert.FromBase64String(@"qW7wmst8W2qRshu9OWOmCgp4ae0ZDnfQDxzkuOvpwPU8TiPGY4GZrEMZ9//09bi2EXBHcUvVAt9IkLWPMMWoXWUjBhBOejKQymGTr75wVVJSHdOTo7z09UMVovtt4SSEDv0E2d0ocgl4dg+PKtSfhFijSZTdOQLiUNb/s7PBxDErWx1kwGU0WD6GwipZD0ginpKd+INbqO4dtj2lu6jYOrq+WwQsoWpBGnfN6KgSfdDJZRcNNxfntoslEufC5WvIsUU5wkucuLoIOijHUYiEPgCUWr/VakX10MX0UESiHDV7jOMM9FDQ7eoCl8BMYny/02HatYJmeZRre3t6hrqbe2+3g+4CLl0VamDBztbtjKwQkgvNx4jcc6+Iqqw7e/50fOou9GOvLHsFpRt4q0xL1oPZvWzMNx9mQJ9Df02VWQ/sJyzVYadehTrNFsXtxJSxAIudAgju2jd9kH2FlaXotdpRyH57UBZ70Vwubb9KUekCO3/4zxpFJjRrUMM9o081"),
-                Exponent = Convert.FromBase64String(@"AQAB")
+                Modulus = Convert.FromBase64String(ManifestTrust.Modulus),
+                Exponent = Convert.FromBase64String(ManifestTrust.Exponent)
             });
             using (MemoryStream signed = new MemoryStream())
             {
                 stream.CopyTo(signed);
-                if (!rsa.VerifyData(signed.ToArray(), CryptoConfig.MapNameToOID("SHA256"), Convert.FromBase64String(@"mMgrBbtRfkdrAhszmyM+wQYuDZooq8ohJ0JaaZykmdEpZWP98RedGFd0h5lVNTLjZoZpJMonWr1xZk0utX9TT5YehzfT2qFcDyuYhvshNvh+cMDUfD6oK92Qo/6IDmuAntZXaL5r+4A6eIgSoIaMupr+dLl8e6fGfIM6PccUoXNwH0Sv2Tei159yYDJp6d//EUW7BgjtolV0rNPpAzbCOAGs/iTkfebB1HUgHCH+xFifskBKzBfyUGZEwBqwesSQgHAhKYPn33S+/GwrQOWeNgQNNnpR62jVmGuSGs6gk3hwoyVTIOL8r/u0lLrvkNhgILawDeacDB0kkT8XqUohgDSfINcT/vgGVw02bsqyoudEZ/avCSS4vMdo88Ui1j97L99v9aFu1ZwmcLtmZeMZ3aPv93RrWmYGX9aVYkAZt569jhqUmrYDg6wOE7OvkE1f/rhDI3yzxz0XZ6SO7phrK9U2PBecDxVIwdMTawvN1/oeQ331vMqGIz+4hH24hdMB")))
+                if (!rsa.VerifyData(signed.ToArray(), CryptoConfig.MapNameToOID("SHA256"), Convert.FromBase64String(ManifestTrust.Signature)))
                     throw new InvalidDataException("程序文件清单签名无效。");
             }
             // The signature check read the stream to the end. It is rewound before the reader,
@@ -447,7 +447,7 @@ static class Program
         // This marker is what Remove requires and what ValidateLocation accepts as an existing
         // install.
         File.WriteAllText(Path.Combine(root, Marker), Name);
-        dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+        dynamic shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
         dynamic shortcut = shell.CreateShortcut(Path.Combine(desktop, Name + ".lnk"));
         shortcut.TargetPath = launcher;
         shortcut.Arguments = "--open";
@@ -501,7 +501,7 @@ static class Program
     {
         string path = Path.Combine(desktop, name + ".lnk");
         if (!File.Exists(path)) return;
-        dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+        dynamic shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
         dynamic shortcut = shell.CreateShortcut(path);
         // A shortcut is deleted only when it targets this launcher, so one with the same name that
         // belongs to something else is kept.
