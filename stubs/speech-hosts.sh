@@ -16,6 +16,7 @@ dotnet build "$here/SpeechServer" -c Release --nologo -v q >/dev/null
 openssl req -x509 -newkey rsa:2048 -nodes -days 2 -subj "/CN=speech stand-in CA" \
     -keyout "$work/ca.key" -out "$work/ca.pem" 2>/dev/null
 openssl req -newkey rsa:2048 -nodes -subj "/CN=speech stand-in" -keyout "$work/server.key" -out "$work/server.csr" 2>/dev/null
+# The certificate names every host but the test prefix one, which the wildcard covers.
 echo "subjectAltName=DNS:$(echo ${names% *} | sed 's/ /,DNS:/g'),DNS:*.cn-beijing.maas.aliyuncs.com" > "$work/san"
 openssl x509 -req -in "$work/server.csr" -CA "$work/ca.pem" -CAkey "$work/ca.key" -CAcreateserial -days 2 \
     -extfile "$work/san" -out "$work/server.pem" 2>/dev/null
