@@ -468,7 +468,9 @@ static class Program
             foreach (ZipArchiveEntry entry in archive.Entries)
             {
                 string target = ProgramFile(root, entry.FullName);
-                File.Delete(target);
+                // An older install may lack a folder that this payload has; deleting there would
+                // throw, so only files that exist are deleted.
+                if (File.Exists(target)) File.Delete(target);
                 string directory = Path.GetDirectoryName(target);
                 if (Path.GetExtension(target) == ".py")
                 {
