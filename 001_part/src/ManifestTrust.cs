@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 /// <summary>
 /// Modulus and Exponent together form the public key, and Signature was made over the manifest with
 /// the matching private key, so replacing the key means replacing all three together.

@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 internal static class PayloadTrust
 {
     /// <summary>

@@ -384,13 +384,13 @@ static class Program
     {
         // Reparse points are rejected at the folder and file level so verification never follows a
         // link out of the install tree.
-        if ((System.IO.File.GetAttributes(directory) & System.IO.FileAttributes.ReparsePoint) != 0) throw new InvalidDataException("程序目录包含无效链接。");
-        foreach (string file in System.IO.Directory.EnumerateFiles(directory))
+        if ((File.GetAttributes(directory) & FileAttributes.ReparsePoint) != 0) throw new InvalidDataException("程序目录包含无效链接。");
+        foreach (string file in Directory.EnumerateFiles(directory))
         {
-            if ((System.IO.File.GetAttributes(file) & System.IO.FileAttributes.ReparsePoint) != 0) throw new InvalidDataException("程序目录包含无效文件链接。");
+            if ((File.GetAttributes(file) & FileAttributes.ReparsePoint) != 0) throw new InvalidDataException("程序目录包含无效文件链接。");
             yield return file;
         }
-        foreach (string child in System.IO.Directory.EnumerateDirectories(directory))
+        foreach (string child in Directory.EnumerateDirectories(directory))
             foreach (string file in RegularFiles(child)) yield return file;
     }
     static void VerifyInstallation(string root)
