@@ -178,7 +178,7 @@ internal static class SpeechSocket
             await socket.ConnectAsync(new Uri("wss://" + host + "/api-ws/v1/" + path), token);
             // A null turn_detection is sent explicitly, so the session ends by the commit sent
             // below and not by detection.
-            if (qwen) await SendJson(socket, new { type = "session.update", @event_id = taskId,
+            if (qwen) await SendJson(socket, new { type = "session.update", event_id = taskId,
                 session = new { input_audio_format = "pcm", sample_rate = 16000,
                     input_audio_transcription = new { language = "zh" }, turn_detection = (object)null } }, token);
             else await SendJson(socket, new { header = new { action = "run-task", task_id = taskId, streaming = "duplex" },
@@ -200,15 +200,15 @@ internal static class SpeechSocket
                 {
                     string encoded = Convert.ToBase64String(audio, offset, count);
                     await SendJson(socket, new { type = "input_audio_buffer.append",
-                        @event_id = Guid.NewGuid().ToString("N"), audio = encoded }, token);
+                        event_id = Guid.NewGuid().ToString("N"), audio = encoded }, token);
                 }
                 else await socket.SendAsync(new ArraySegment<byte>(audio, offset, count), WebSocketMessageType.Binary, true, token);
             }
             if (qwen)
             {
                 await SendJson(socket, new { type = "input_audio_buffer.commit",
-                    @event_id = Guid.NewGuid().ToString("N") }, token);
-                await SendJson(socket, new { type = "session.finish", @event_id = Guid.NewGuid().ToString("N") }, token);
+                    event_id = Guid.NewGuid().ToString("N") }, token);
+                await SendJson(socket, new { type = "session.finish", event_id = Guid.NewGuid().ToString("N") }, token);
             }
             else await SendJson(socket, new { header = new { action = "finish-task", task_id = taskId, streaming = "duplex" },
                 payload = new { input = new { } } }, token);
@@ -300,13 +300,13 @@ internal static class SpeechSocket
                     stream.Write(buffer, 0, result.Count);
                 } while (!result.EndOfMessage);
                 byte[] message = stream.ToArray();
-                // The check at line 267 reads byte 1, and fewer than 4 bytes is treated as
+                // The end check below reads byte 1, and fewer than 4 bytes is treated as
                 // malformed.
                 if (message.Length < 4) throw new InvalidDataException();
                 Console.WriteLine(Convert.ToBase64String(message));
                 // The reply is echoed before this check, so the last message is still written. The
                 // loop stops when bit 1 of byte 1 is set or its upper four bits are all ones; a
-                // Close frame also ends it, at line 259.
+                // Close frame also ends it, above.
                 if ((message[1] & 2) != 0 || (message[1] >> 4) == 15) return;
             }
         }
